@@ -284,7 +284,7 @@ namespace SitePermissions {
 							string[] _sitenames = _spvserver.Sites.Names;
 
 							foreach(string _sitename in _sitenames) {
-								if(_nlimit<0) break;
+								if(_nlimit<=0) break;
 								if( (_sitename.IndexOf("personal")<0) || (chkPersonalSites.Checked) ) {
 									_alunitsites.Add(_sitename);
 									_nlimit--;
@@ -670,7 +670,6 @@ namespace SitePermissions {
 												break;
 										}
 										g_logger.LogAction("LDAP Result Node Added",string.Format("{0}",(string)((_de.Properties["name"].Value != null)?_de.Properties["name"].Value : _de.Properties["distinguishedName"].Value)));
-										_de.Dispose();
 									}
 								} catch(System.ArgumentException adse) {
 									lblError.Text += adse.Message.ToString();
@@ -1344,7 +1343,7 @@ namespace SitePermissions {
 			if(_sitelist.Tables[0].Rows.Count>0) {
 				foreach(DataRow _row in _sitelist.Tables[0].Rows) {
 
-					if(_limit<0) break;
+					if(_limit<=0) break;
 
 					if(_row["SiteGroup"].ToString() == "Administrator" || Convert.ToBoolean(_row["SiteAdmin"])) {
 						

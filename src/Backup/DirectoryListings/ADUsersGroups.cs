@@ -181,8 +181,12 @@ namespace SitePermissions.DirectoryListings
 		        m_DSearch = new DirectorySearcher(m_RootDC);
             m_DSearch.SearchScope = SearchScope.Subtree;
             m_DSearch.PropertyNamesOnly = true;
-            m_DSearch.Sort.Direction = m_ldapsort;
-            m_DSearch.Sort.PropertyName = "name";
+            try
+            {
+              m_DSearch.Sort.Direction = m_ldapsort;
+              m_DSearch.Sort.PropertyName = "name";
+            }
+            catch (NotImplementedException) {}
             if (m_userAccountControl)  
               m_ldapsearch = String.Format("(&{0}{1})",_userAccountControl,m_ldapsearch);
             m_DSearch.Filter = m_ldapsearch;

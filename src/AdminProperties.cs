@@ -1,0 +1,9 @@
+namespace SitePermissions {
+
+	public class AdminProperties {
+
+		public enum ModeFlags {
+			EditGroup
+		}
+	}
+}
