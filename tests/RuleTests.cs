@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace SitePermissions.Tests
@@ -29,6 +31,10 @@ namespace SitePermissions.Tests
 			Assert.Contains("Currently using cached Directory tree", _cached.Text("lblStatus"));
 			Assert.Equal(_built.Nodes("TreeView1"), _cached.Nodes("TreeView1"));
 			Assert.Contains("Currently using cached Portal tree", _cached.Post("cmdRefreshPTree", "").Text("lblStatus"));
+
+			File.SetLastWriteTime(Path.Combine(JobTests.WebRoot, "LdapFilterList.xml"), DateTime.Now);
+			Thread.Sleep(2000);
+			Assert.DoesNotContain("Currently using cached Directory tree", SitePage.Get().Text("lblStatus"));
 		}
 
 		[Fact]
