@@ -29,6 +29,7 @@ namespace SitePermissions.Tests
 			Assert.True(_page.Has("TreeView1", "Portal Home", "News"));
 			Assert.True(_page.Has("TreeView1", "Portal Home", "Projects", "Contributor", "John Doe"));
 			Assert.True(_page.Has("TreeView1", "Human Resources", "Administrator", "Administrator"));
+			Assert.True(_page.Has("TreeView1", "Human Resources", "Payroll", "Approver", "Alice Smith"));
 		}
 
 		[Fact]
@@ -51,6 +52,13 @@ namespace SitePermissions.Tests
 			Assert.Equal("Users in selected role: ", _page.Text("lblGridMessage"));
 			Assert.Matches("John Doe.*jdoe@corp.local.*Contributor Can add content.*Sales Team", _page.Text("DataGridDiv"));
 			Assert.Contains("SPSPM_WindowOpener(&#39;/_layouts/1033/grpmbrs.aspx?role=Contributor&#39;)", _page.Tag("HyperLink1"));
+
+			_page = _page.Post("TreeView1", _page.Find("TreeView1", "Human Resources", "Payroll", "Approver"));
+			Assert.Matches("Alice Smith.*asmith@corp.local.*Approver Approves payroll", _page.Text("DataGridDiv"));
+			Assert.DoesNotContain("John Doe", _page.Text("DataGridDiv"));
+
+			_page = _page.Post("cmdRefreshPTree", "");
+			Assert.Contains("Currently using cached Portal tree", _page.Text("lblStatus"));
 		}
 
 		[Fact]

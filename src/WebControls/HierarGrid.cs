@@ -32,7 +32,7 @@ namespace SitePermissions.WebControls {
 
 		protected override void CreateControlHierarchy(bool useDataSource) {
 			base.CreateControlHierarchy(useDataSource);
-			if(!useDataSource && ViewState["Templates"] != null) {
+			if(!useDataSource && ViewState["Templates"] != null && Controls.Count > 0) {
 				foreach(string _template in (ArrayList)ViewState["Templates"]) {
 					string[] _part = _template.Split('|');
 					AddTemplate(Convert.ToInt32(_part[0]),_part[1],null);
