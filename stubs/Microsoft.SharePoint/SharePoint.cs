@@ -258,6 +258,8 @@ namespace Microsoft.SharePoint
 
 		public bool DoesUserHavePermissions(SPRights rights)
 		{
+			if (m_web.UserIsSiteAdmin)
+				return true;
 			int _mask = 0;
 			foreach (SPRole _r in m_web.CurrentUser.Roles)
 				_mask |= (int)_r.Mask;
