@@ -119,7 +119,7 @@ namespace Microsoft.SharePoint
 		public bool AllowUnsafeUpdates { get; set; }
 		public SPUser CurrentUser => User(SPData.Root.GetAttribute("login")) ?? new SPUser(SPData.Root, this);
 		public bool UserIsSiteAdmin => CurrentUser.IsSiteAdmin;
-		public bool UserIsWebAdmin => UserIsSiteAdmin || Permissions.DoesUserHavePermissions((SPRights)0x40000000);
+		public bool UserIsWebAdmin => Permissions.DoesUserHavePermissions((SPRights)0x40000000);
 		public SPPermissionCollection Permissions => new SPPermissionCollection(this);
 		public SPUserCollection Users => new SPUserCollection(this, Perm);
 		public SPUserCollection SiteUsers => new SPUserCollection(this, m_site.m_e);
