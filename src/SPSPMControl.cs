@@ -391,13 +391,13 @@ namespace SitePermissions {
 			SPWebCollection _subwebcoll = null;
 			TreeViewNode _parentnode;
 
-			if(_treenode != null)
-				_parentnode = _treenode;
-			else
-				_parentnode = new TreeViewNode();
-
 			int nCollCount = ((SPBaseCollection) _webcoll).Count;
 			for(int j = 0;j < nCollCount; j++) {
+				if(_treenode != null)
+					_parentnode = _treenode;
+				else
+					_parentnode = new TreeViewNode();
+
 				SPWeb _spweb = _webcoll[j];
 				_spweb.Permissions.CheckPermissions(g_webrights);
 

@@ -30,6 +30,8 @@ namespace SitePermissions.Tests
 			Assert.True(_page.Has("TreeView1", "Portal Home", "Projects", "Contributor", "John Doe"));
 			Assert.True(_page.Has("TreeView1", "Human Resources", "Administrator", "Administrator"));
 			Assert.True(_page.Has("TreeView1", "Human Resources", "Payroll", "Approver", "Alice Smith"));
+			Assert.True(_page.Has("TreeView1", "Human Resources", "Benefits"));
+			Assert.False(_page.Has("TreeView1", "Human Resources", "Payroll", "Benefits"));
 		}
 
 		[Fact]
