@@ -258,8 +258,8 @@ namespace SitePermissions {
 				return;
 			}
 
-			SPSite _sitecontext = SPControl.GetContextSite(this.Context);
-			SPWeb _webcontext = SPControl.GetContextWeb(this.Context);
+			SPSite _sitecontext = new SPSite(SPControl.GetContextSite(this.Context).ID);
+			SPWeb _webcontext = _sitecontext.OpenWeb(SPControl.GetContextWeb(this.Context).ID);
 
 			TreeViewNode _sitenode = null;
 
@@ -397,6 +397,7 @@ namespace SitePermissions {
 					_parentnode = _treenode;
 				else
 					_parentnode = new TreeViewNode();
+				_webnode = null;
 
 				SPWeb _spweb = _webcoll[j];
 				_spweb.Permissions.CheckPermissions(g_webrights);
@@ -437,7 +438,8 @@ namespace SitePermissions {
 
 						if(_subwebcoll != null) {
 
-							if(_spweb.PortalMember) {
+							if(_webnode == null) {
+							} else if(_spweb.PortalMember) {
 								_webnode.ImageUrl = "category.gif";
 								_webnode.ExpandedImageUrl = _webnode.ImageUrl;	
 							} else {
@@ -682,17 +684,14 @@ namespace SitePermissions {
 					}
 				}
 
-				if(impersonationContext!=null)
-					impersonationContext.Undo(); 
-
 				SaveTreeCache(TreeView2,dcache,nCachetime);
 
 			} catch (COMException err) {
-				if(impersonationContext!=null)					
-					impersonationContext.Undo(); 
-
 				lblError.Text += string.Format(@"{0} {1} 0x{2:X}",err.GetType(),err.Message,err.ErrorCode);
 				g_logger.LogAction("COM Exception",lblError.Text);
+			} finally {
+				if(impersonationContext!=null)
+					impersonationContext.Undo(); 
 			}
 		}
 
@@ -838,6 +837,7 @@ namespace SitePermissions {
 
 						string[] _deststringG = _destnodeG.Value.Split('|');
 						if(_deststringG[0] == "PermID") {
+							_spuser = null;
 							try {
 								GetNodeTreeValues(_destnodeG,ref TVAURL,ref TVAID,ref TVAGROUP,ref TVVALUE);
 								_spuser = new SPSiteUser(TVAURL,TVAID);
@@ -849,11 +849,13 @@ namespace SitePermissions {
 							} catch(Microsoft.SharePoint.SPException spe) {
 								lblError.Text += spe.Message.ToString();
 							} finally {
-								_destnodeG.Nodes.Clear();
-								_destnodeG.Expanded = true;
-								SPUserCollection _spusercoll = _spuser.GetUsersFromRoles(Convert.ToInt32(_deststringG[1]));
-								CreateUserNodes(_destnodeG,_spusercoll);
-								_spuser.Dispose();
+								if(_spuser != null) {
+									_destnodeG.Nodes.Clear();
+									_destnodeG.Expanded = true;
+									SPUserCollection _spusercoll = _spuser.GetUsersFromRoles(Convert.ToInt32(_deststringG[1]));
+									CreateUserNodes(_destnodeG,_spusercoll);
+									_spuser.Dispose();
+								}
 							}
 						} else {
 							lblError.Text += string.Format(@"<strong>A selected node was not a role [{0}]</strong><br/>",_destnodeG.Text);
@@ -891,6 +893,7 @@ namespace SitePermissions {
 								_spuser.SPUserWeb.AllowUnsafeUpdates = true;
 
 								_spuser.GetUsersFromRoles(TVVALUE).Remove(_sourcestring[1]);
+								_sourcenode.ParentNode.Nodes.Remove(_sourcenode);
 
 								if(chkRemoveSCU.Checked) {
 									if(_spuser.IsSiteAdmin()) {
@@ -904,8 +907,8 @@ namespace SitePermissions {
 							} catch(Microsoft.SharePoint.SPException spe) {
 								lblError.Text += spe.Message.ToString();
 							} finally {
-									_sourcenode.ParentNode.Nodes.Remove(_sourcenode);
-									_spuser.Dispose();
+									if(_spuser != null)
+										_spuser.Dispose();
 							}
 						} else {
 							lblError.Text += string.Format(@"<strong>A selected node was not a user [{0}]</strong><br/>",_sourcenode.Text);
@@ -1009,7 +1012,7 @@ namespace SitePermissions {
 				UserDataGrid.DataBind();
 				HyperLink1.Text										= e.Node.Text;
 				HyperLink1.NavigateUrl								= string.Format(
-					"javascript:SPSPM_WindowOpener('{0}');",_spuser.WebSiteUrl+ sLayoutLocale + TVATYPE);
+					"javascript:SPSPM_WindowOpener('{0}');",HttpUtility.JavaScriptStringEncode(_spuser.WebSiteUrl+ sLayoutLocale + TVATYPE));
 
 			} catch(Exception x) {
 				lblError.Text = x.Message;
@@ -1235,7 +1238,7 @@ namespace SitePermissions {
 
 						_userrow							= _spadsite.User.NewUserRow();
 						_userrow.UserID						= string.Format(@"{0}{1}{2}{3}",
-																_spsiteuser.WebSiteUrl,
+																HttpUtility.JavaScriptStringEncode(_spsiteuser.WebSiteUrl),
 																sLayoutLocale,
 																sUserEditPage,
 																_spuser.ID);
@@ -1243,7 +1246,7 @@ namespace SitePermissions {
 						_userrow.Email						= _spuser.Email;						
 						_userrow.DomainGroup				= _spuser.IsDomainGroup;
 						_userrow.SiteAdmin					= _spuser.IsSiteAdmin;
-						_userrow.LoginName					= _spsiteuser.WebSiteUrl + sLayoutLocale + sUserPermPage + _spuser.LoginName.Replace("\\","\\\\");
+						_userrow.LoginName					= HttpUtility.JavaScriptStringEncode(_spsiteuser.WebSiteUrl + sLayoutLocale + sUserPermPage + _spuser.LoginName);
 
 						SPRoleCollection _userroles = _spuser.Roles;
 						
@@ -1296,15 +1299,15 @@ namespace SitePermissions {
 				foreach(DataRow _row in _spsitelist.Tables[0].Rows) {
 
 					if(_row["IsWeb"] != null) {
-						string _loginname			= _row["LoginName"].ToString();
-						string _url					= _row["SiteURL"].ToString();
+						string _loginname			= HttpUtility.JavaScriptStringEncode(_row["LoginName"].ToString());
+						string _url					= HttpUtility.JavaScriptStringEncode(_row["SiteURL"].ToString());
 						
 						if(_url != string.Empty)
 							_url = "/" + _url;
 
 						_row["LoginName"]			= string.Format(@"{0}{1},user",
 														_url,
-														sLayoutLocale + sUserPermPage + _loginname.Replace("\\","\\\\"));
+														sLayoutLocale + sUserPermPage + _loginname);
 						
 						_row["UserID"]				= string.Format("{0}{1}{2}",
 														_url,
@@ -1314,7 +1317,7 @@ namespace SitePermissions {
 						_row["RoleID"]				= string.Format("{0}{1}{2}",
 														_url,
 														sLayoutLocale + sWebGroupPage,
-														_row["Role"]);
+														HttpUtility.JavaScriptStringEncode(_row["Role"].ToString()));
 
 						_row["SiteURL"]				= string.Format("{0}{1}",
 														_url,

@@ -59,6 +59,10 @@ namespace SitePermissions.Tests
 			Assert.Matches("Alice Smith.*asmith@corp.local.*Approver Approves payroll", _page.Text("DataGridDiv"));
 			Assert.DoesNotContain("John Doe", _page.Text("DataGridDiv"));
 
+			_page = _page.Post("TreeView1", _page.Find("TreeView1", "IT", "O'Neil Lab", "Owner's Circle"));
+			Assert.Contains(@"/sites/it/o\u0027neil/_layouts/1033/grpmbrs.aspx?role=Owner\u0027s Circle&#39;)", _page.Tag("HyperLink1"));
+			Assert.DoesNotContain("o&#39;neil", _page.Html);
+
 			_page = _page.Post("cmdRefreshPTree", "");
 			Assert.Contains("Currently using cached Portal tree", _page.Text("lblStatus"));
 		}

@@ -119,7 +119,8 @@ namespace SitePermissions.Tests
 			_page = _page.Post("TreeView1", _page.Find("TreeView1", "Portal Home", "Contributor", "John Doe"));
 
 			Assert.Equal("Sites the selected user is a role member of: ", _page.Text("lblGridMessage"));
-			Assert.Contains("Data Source=localhost;Initial Catalog=STS_Content", _page.Text("lblError"));
+			Assert.Contains("Snix_Connect", _page.Text("lblError"));
+			Assert.DoesNotContain("Spspm2006", _page.Text("lblError"));
 		}
 
 		[Fact]

@@ -180,7 +180,7 @@ namespace SitePermissions.DirectoryListings
 		        
 		        m_DSearch = new DirectorySearcher(m_RootDC);
             m_DSearch.SearchScope = SearchScope.Subtree;
-            m_DSearch.PropertyNamesOnly = true;
+            m_DSearch.PropertyNamesOnly = false;
             try
             {
               m_DSearch.Sort.Direction = m_ldapsort;

@@ -356,31 +356,37 @@ namespace SitePermissions.SiteUsers
           if (dbcon != string.Empty)
           {
             WindowsImpersonationContext impersonatedUser = WindowsIdentity.Impersonate(IntPtr.Zero);
-            SqlConnection sqlCon = new SqlConnection(dbcon);
-            
-            SqlCommand sqlCom = new SqlCommand();
-            SqlDataAdapter sqlDA = new SqlDataAdapter();
-            sqlDA.SelectCommand = sqlCom;
-            
-            sqlCom.CommandText = GetResourceString(@"UserSiteList");
-                
-            sqlCom.Parameters.Add(new SqlParameter(@"@Username", username));
+            try
+            {
+              SqlConnection sqlCon = new SqlConnection(dbcon);
+              
+              SqlCommand sqlCom = new SqlCommand();
+              SqlDataAdapter sqlDA = new SqlDataAdapter();
+              sqlDA.SelectCommand = sqlCom;
+              
+              sqlCom.CommandText = GetResourceString(@"UserSiteList");
+                  
+              sqlCom.Parameters.Add(new SqlParameter(@"@Username", username));
 
-            sqlCom.Connection = sqlCon;
-            if (sqlCon.State == ConnectionState.Closed)
-                    sqlCon.Open();
-                
-            sqlDA.Fill(_ds.UserSites);
-            sqlDA.Dispose();
-            sqlCon.Dispose();
-            impersonatedUser.Undo();
+              sqlCom.Connection = sqlCon;
+              if (sqlCon.State == ConnectionState.Closed)
+                      sqlCon.Open();
+                  
+              sqlDA.Fill(_ds.UserSites);
+              sqlDA.Dispose();
+              sqlCon.Dispose();
+            }
+            finally
+            {
+              impersonatedUser.Undo();
+            }
           }
           else
             throw new Microsoft.SharePoint.SPException("Cannot retrieve virtual server site database connection");
         }
 		    catch(System.Data.SqlClient.SqlException sqle)
 		    {
-		      throw new System.Exception(string.Format("{0} {1} {2}", sqle.Message, sqle.Procedure, dbcon));
+		      throw new System.Exception(string.Format("{0} {1}", sqle.Message, sqle.Procedure));
         }
         catch(System.Exception exp)
         {
@@ -397,31 +403,37 @@ namespace SitePermissions.SiteUsers
           if (dbcon != string.Empty)
           {
             WindowsImpersonationContext impersonatedUser = WindowsIdentity.Impersonate(IntPtr.Zero);
-            SqlConnection sqlCon = new SqlConnection(dbcon);
-            
-            SqlCommand sqlCom = new SqlCommand();
-            SqlDataAdapter sqlDA = new SqlDataAdapter();
-            sqlDA.SelectCommand = sqlCom;
-            
-            sqlCom.CommandText = GetResourceString(@"UserSiteAdminList");
-                
-            sqlCom.Parameters.Add(new SqlParameter(@"@Username", username));
+            try
+            {
+              SqlConnection sqlCon = new SqlConnection(dbcon);
+              
+              SqlCommand sqlCom = new SqlCommand();
+              SqlDataAdapter sqlDA = new SqlDataAdapter();
+              sqlDA.SelectCommand = sqlCom;
+              
+              sqlCom.CommandText = GetResourceString(@"UserSiteAdminList");
+                  
+              sqlCom.Parameters.Add(new SqlParameter(@"@Username", username));
 
-            sqlCom.Connection = sqlCon;
-            if (sqlCon.State == ConnectionState.Closed)
-                    sqlCon.Open();
-                
-            sqlDA.Fill(_ds.SiteList);
-            sqlDA.Dispose();
-            sqlCon.Dispose();
-            impersonatedUser.Undo();
+              sqlCom.Connection = sqlCon;
+              if (sqlCon.State == ConnectionState.Closed)
+                      sqlCon.Open();
+                  
+              sqlDA.Fill(_ds.SiteList);
+              sqlDA.Dispose();
+              sqlCon.Dispose();
+            }
+            finally
+            {
+              impersonatedUser.Undo();
+            }
           }
           else
             throw new Microsoft.SharePoint.SPException("Cannot retrieve virtual server site database connection");
         }
 		    catch(System.Data.SqlClient.SqlException sqle)
 		    {
-		      throw new System.Exception(string.Format("{0} {1} {2}", sqle.Message, sqle.Procedure, dbcon));
+		      throw new System.Exception(string.Format("{0} {1}", sqle.Message, sqle.Procedure));
         }
         catch(System.Exception exp)
         {
