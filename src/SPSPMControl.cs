@@ -77,7 +77,7 @@ namespace SitePermissions {
 		private int nCachetime = 10;
 
 		private NameValueCollection spspm_settings = null;
-		private SPRights g_webrights = (SPRights)0;
+		private SPRights g_webrights = SPRights.EmptyMask;
  
 		private bool bDragdropP = false;
 		private bool bDragdropD = false;
@@ -391,7 +391,7 @@ namespace SitePermissions {
 			SPWebCollection _subwebcoll = null;
 			TreeViewNode _parentnode;
 
-			int nCollCount = ((SPBaseCollection) _webcoll).Count;
+			int nCollCount = _webcoll.Count;
 			for(int j = 0;j < nCollCount; j++) {
 				if(_treenode != null)
 					_parentnode = _treenode;
@@ -447,7 +447,7 @@ namespace SitePermissions {
 								_webnode.ExpandedImageUrl = _webnode.ImageUrl;	
 							}
 
-							if(((SPBaseCollection) _subwebcoll).Count > 0) {
+							if(_subwebcoll.Count > 0) {
 								BuildSiteTree(_subwebcoll,_parentnode,_siteid);
 							}
 						}

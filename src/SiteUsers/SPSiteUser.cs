@@ -164,9 +164,9 @@ namespace SitePermissions.SiteUsers
         {
           if ((!m_IsInit) && (m_spsiteid != null))
           {
-            m_usersite = new SPSite(new Guid((string)m_spsiteid));
+            m_usersite = new SPSite(new Guid(m_spsiteid));
             if(m_spwebid != null)
-              m_userweb = m_usersite.OpenWeb(new Guid((string)m_spwebid));
+              m_userweb = m_usersite.OpenWeb(new Guid(m_spwebid));
             else
               m_userweb = m_usersite.OpenWeb();
             
@@ -235,7 +235,7 @@ namespace SitePermissions.SiteUsers
           if ((m_spsiteid != _spsiteid) || (m_usersite == null))
           {
             m_spsiteid = _spsiteid;
-            m_usersite = new SPSite(new Guid((string)m_spsiteid));
+            m_usersite = new SPSite(new Guid(m_spsiteid));
           }
           _userweb = m_usersite.OpenWeb(new Guid(_webid));
         }
