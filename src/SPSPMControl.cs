@@ -340,25 +340,24 @@ namespace SitePermissions {
 						}
 					} else {
                         try {
-							SPWeb _lswebcontext = _webcontext;
-							chkPersonalSites.Enabled = (_lswebcontext.ServerRelativeUrl.IndexOf("personal")<0);
+							chkPersonalSites.Enabled = (_webcontext.ServerRelativeUrl.IndexOf("personal")<0);
 							chkRemoveSCU.Enabled = _webcontext.UserIsSiteAdmin;
 
-							if(_lswebcontext != null) {
+							if(_webcontext != null) {
 								_sitenode = CreatePortalNode(
-									_lswebcontext.Title,"SiteID|" + _sitecontext.ID.ToString(),
+									_webcontext.Title,"SiteID|" + _sitecontext.ID.ToString(),
 									string.Format("Author: {0}\nPermissions Mask: {1}\nModified: {2}",
 									_sitecontext.Owner,_sitecontext.GlobalPermMask,_sitecontext.LastContentModifiedDate),
 									false);
 
 								_sitenode.Selectable = true;
 								TreeView1.Nodes.Add(_sitenode);
-								CreatePermissionNodes(_sitenode,_lswebcontext,_sitecontext.ID);
-                                SPWebCollection _webcoll = _lswebcontext.GetSubwebsForCurrentUser();
+								CreatePermissionNodes(_sitenode,_webcontext,_sitecontext.ID);
+                                SPWebCollection _webcoll = _webcontext.GetSubwebsForCurrentUser();
 
 								if(_webcoll != null)
 									BuildSiteTree(_webcoll,_sitenode,_sitecontext.ID);
-                                _lswebcontext.Dispose();
+                                _webcontext.Dispose();
 							}
 
 						} catch(Exception e) {
