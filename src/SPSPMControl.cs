@@ -571,12 +571,12 @@ namespace SitePermissions {
 			}
 
 			TreeViewNode _rootnode;
-			TreeViewNode _parentnode;
-			TreeViewNode _childnode;
+			TreeViewNode _usersnode;
+			TreeViewNode _groupsnode;
 
 			ADUsersGroups _aduserdirectory = null;
 
-			string serverName = spspm_settings["DirectoryRoot"];
+			string ldapRoots = spspm_settings["DirectoryRoot"];
 			string domainName = spspm_settings["DirectoryServer"];
 
 			// This reverts the thread to the process identity
@@ -591,7 +591,7 @@ namespace SitePermissions {
 				strFilter =sLdapSearchFilter[filter_index];
 
 
-				foreach(string ldapRoot in serverName.Split('|')) {
+				foreach(string ldapRoot in ldapRoots.Split('|')) {
 					_aduserdirectory = new ADUsersGroups();	
 
 					if(_aduserdirectory != null) {
@@ -634,23 +634,23 @@ namespace SitePermissions {
 							TreeView2.Nodes.Add(_rootnode);
                             g_logger.LogAction("LDAP Tree Node Added", _rootnode.Value);
 
-							_parentnode = CreateDirectoryNode(null,null,"userfolder",false);
-							_parentnode.DroppingEnabled = bDragdropD;
+							_usersnode = CreateDirectoryNode(null,null,"userfolder",false);
+							_usersnode.DroppingEnabled = bDragdropD;
 
-							_childnode = CreateDirectoryNode(null,null,"groupfolder",false);
-							_childnode.DroppingEnabled = bDragdropD;
+							_groupsnode = CreateDirectoryNode(null,null,"groupfolder",false);
+							_groupsnode.DroppingEnabled = bDragdropD;
 
 							if(_adresultscol != null) {
 								switch (filter_index) {
 									case(1):
-										_rootnode.Nodes.Add(_parentnode);
+										_rootnode.Nodes.Add(_usersnode);
 										break;
 									case(2):
-										_rootnode.Nodes.Add(_childnode);
+										_rootnode.Nodes.Add(_groupsnode);
 										break;
 									default:
-										_rootnode.Nodes.Add(_parentnode);
-										_rootnode.Nodes.Add(_childnode);
+										_rootnode.Nodes.Add(_usersnode);
+										_rootnode.Nodes.Add(_groupsnode);
 										break;
 								}
 								
@@ -660,11 +660,11 @@ namespace SitePermissions {
 
 										switch(_de.SchemaClassName.ToLower()) {
 											case("user"):
-												_parentnode.Nodes.Add(CreateDirectoryNode(
+												_usersnode.Nodes.Add(CreateDirectoryNode(
 													_de,_aduserdirectory.NetBiosDomain,_de.SchemaClassName,true));
 												break;
 											case("group"):
-												_childnode.Nodes.Add(CreateDirectoryNode(
+												_groupsnode.Nodes.Add(CreateDirectoryNode(
 													_de,_aduserdirectory.NetBiosDomain,_de.SchemaClassName,true));
 												break;
 											default:
@@ -805,10 +805,10 @@ namespace SitePermissions {
 
 		private void cmd_AddUserToSelectedSites(object sender, System.EventArgs e) {
 
-			string TVAURL = null;
-			string TVAGROUP = null;
-			string TVAID = null;
-			int TVVALUE = 0;
+			string _siteid = null;
+			string _userid = null;
+			string _webid = null;
+			int _permid = 0;
 			SPSiteUser _spuser = null;
 
 			int _checkpositive = TreeView2.CheckedNodes.Length;
@@ -838,8 +838,8 @@ namespace SitePermissions {
 						if(_deststringG[0] == "PermID") {
 							_spuser = null;
 							try {
-								GetNodeTreeValues(_destnodeG,ref TVAURL,ref TVAID,ref TVAGROUP,ref TVVALUE);
-								_spuser = new SPSiteUser(TVAURL,TVAID);
+								GetNodeTreeValues(_destnodeG,ref _siteid,ref _webid,ref _userid,ref _permid);
+								_spuser = new SPSiteUser(_siteid,_webid);
 								_spuser.SPUserWeb.AllowUnsafeUpdates = true;
 								
 								SPUserCollection _spusercoll = _spuser.GetUsersFromRoles(Convert.ToInt32(_deststringG[1]));
@@ -871,10 +871,10 @@ namespace SitePermissions {
 		}
 		
 		private void cmd_DelUserFromSelectedSites(object sender, System.EventArgs e) {
-			string TVAURL = null;
-			string TVAGROUP = null;
-			string TVAID = null;
-			int TVVALUE = 0;
+			string _siteid = null;
+			string _userid = null;
+			string _webid = null;
+			int _permid = 0;
 			SPSiteUser _spuser = null;
 
 			int _checkpositive = TreeView1.CheckedNodes.Length;
@@ -887,11 +887,11 @@ namespace SitePermissions {
 
 						if(_sourcestring[0] == "UserID") {
 							try {
-								GetNodeTreeValues(_sourcenode.ParentNode,ref TVAURL,ref TVAID,ref TVAGROUP,ref TVVALUE);
-								_spuser = new SPSiteUser(TVAURL,TVAID);
+								GetNodeTreeValues(_sourcenode.ParentNode,ref _siteid,ref _webid,ref _userid,ref _permid);
+								_spuser = new SPSiteUser(_siteid,_webid);
 								_spuser.SPUserWeb.AllowUnsafeUpdates = true;
 
-								_spuser.GetUsersFromRoles(TVVALUE).Remove(_sourcestring[1]);
+								_spuser.GetUsersFromRoles(_permid).Remove(_sourcestring[1]);
 								_sourcenode.ParentNode.Nodes.Remove(_sourcenode);
 
 								if(chkRemoveSCU.Checked) {
@@ -938,17 +938,17 @@ namespace SitePermissions {
 
 		private void SiteTree_NodeMoved(object sender,TreeViewNodeMovedEventArgs e) {
 
-			string TVAURL = null;
-			string TVAGROUP = null;
-			string TVAID = null;
-			int TVVALUE = 0;
+			string _siteid = null;
+			string _userid = null;
+			string _webid = null;
+			int _permid = 0;
 			
 			if(e.Node.ParentNode != null) {
 				GetNodeTreeValues(e.Node,
-					ref TVAURL,
-					ref TVAID,
-					ref TVAGROUP,
-					ref TVVALUE);
+					ref _siteid,
+					ref _webid,
+					ref _userid,
+					ref _permid);
 
 				Response.Write(e.Node.ParentNode.Text);
 			}
@@ -956,11 +956,11 @@ namespace SitePermissions {
 
 		private void SiteTree_NodeSelected(object sender, TreeViewNodeEventArgs e) {
 
-			string TVATYPE				= string.Empty;
-			string TVAURL				= null;
-			string TVAGROUP				= null;
-			string TVAID				= null;	
-			int TVVALUE					= 0;
+			string _adminpage			= string.Empty;
+			string _siteid				= null;
+			string _userid				= null;
+			string _webid				= null;	
+			int _permid					= 0;
 
 			SPUtility.EnsureSessionCredentials((SPSessionCredentialsFlags)1);
 
@@ -968,40 +968,40 @@ namespace SitePermissions {
 
 			try {
 				GetNodeTreeValues(e.Node,
-					ref TVAURL,
-					ref TVAID,
-					ref TVAGROUP,
-					ref TVVALUE);
-				_spuser = new SPSiteUser(TVAURL,TVAID);
+					ref _siteid,
+					ref _webid,
+					ref _userid,
+					ref _permid);
+				_spuser = new SPSiteUser(_siteid,_webid);
 				_spuser.SPRights = g_webrights;
 
 				string[] _nodestring = e.Node.Value.Split('|');
 
 				switch(_nodestring[0]) {
 					case("PermID"):
-						_spuser.SPRoleID = TVVALUE;
+						_spuser.SPRoleID = _permid;
 						lblGridMessage.Text = "Users in selected role: ";
 						UserDataGrid.DataSource			= BuildUserRolesDataSet(_spuser).Tables["User"];
 						DataGridUserColumns(UserDataGrid);
-						TVATYPE = (_spuser.IsInherited())?sWebPermPage:sWebGroupPage + e.Node.Text;
+						_adminpage = (_spuser.IsInherited())?sWebPermPage:sWebGroupPage + e.Node.Text;
 						break;
 					case("UserID"):
 						lblGridMessage.Text = "Sites the selected user is a role member of: ";
-						UserDataGrid.DataSource			= BuildUserSitesDataSet(_spuser,TVAGROUP).Tables[0];
+						UserDataGrid.DataSource			= BuildUserSitesDataSet(_spuser,_userid).Tables[0];
 						DataGridSiteColumns(UserDataGrid);
-						TVATYPE = (_spuser.IsInherited())?sWebPermPage:sUserEditPage + e.Node.Value.Split('|')[3];
+						_adminpage = (_spuser.IsInherited())?sWebPermPage:sUserEditPage + e.Node.Value.Split('|')[3];
 						break;
 					case("WebID"):
 						lblGridMessage.Text = "Users for selected web: ";
 						UserDataGrid.DataSource			= BuildUserRolesDataSet(_spuser).Tables["User"];
 						DataGridUserColumns(UserDataGrid);
-						TVATYPE = (_spuser.IsInherited())?sWebPermPage:sWebAdminPage;
+						_adminpage = (_spuser.IsInherited())?sWebPermPage:sWebAdminPage;
 						break;
 					default:
 						lblGridMessage.Text = "Users for selected site: ";
 						UserDataGrid.DataSource			= BuildUserRolesDataSet(_spuser).Tables["User"];
 						DataGridUserColumns(UserDataGrid);
-						TVATYPE = (_spuser.IsInherited())?sWebPermPage:sWebAdminPage;
+						_adminpage = (_spuser.IsInherited())?sWebPermPage:sWebAdminPage;
 						break;
 				}
 
@@ -1011,7 +1011,7 @@ namespace SitePermissions {
 				UserDataGrid.DataBind();
 				HyperLink1.Text										= e.Node.Text;
 				HyperLink1.NavigateUrl								= string.Format(
-					"javascript:SPSPM_WindowOpener('{0}');",HttpUtility.JavaScriptStringEncode(_spuser.WebSiteUrl+ sLayoutLocale + TVATYPE));
+					"javascript:SPSPM_WindowOpener('{0}');",HttpUtility.JavaScriptStringEncode(_spuser.WebSiteUrl+ sLayoutLocale + _adminpage));
 
 			} catch(Exception x) {
 				lblError.Text = x.Message;
@@ -1257,12 +1257,12 @@ namespace SitePermissions {
 
 							string _roleString = string.Empty;
 
-							foreach(SPRole _role1 in _userroles) {
+							foreach(SPRole _sprole in _userroles) {
 								_role					= _spadsite.Role.NewRoleRow();
 								_role.SetParentRow(_roles);
-								_role.Name				= _role1.Name;
-								_roleString				+= string.Format(@"{0},",_role1.Name);
-								_role.Description		= _role1.Description;
+								_role.Name				= _sprole.Name;
+								_roleString				+= string.Format(@"{0},",_sprole.Name);
+								_role.Description		= _sprole.Description;
 								_spadsite.Role.AddRoleRow(_role);
 							}
 							
