@@ -1218,24 +1218,24 @@ namespace SitePermissions {
 			SPUsersRoles.RolesRow _roles			= null;
 			SPUsersRoles.RoleRow _role				= null;
 				
-			SPUsersRoles _spadsite = new SPUsersRoles();
+			SPUsersRoles _spusersroles = new SPUsersRoles();
 
 			
-			_spadsite.BeginInit();
-			_spadsite.DataSetName					= "SPUsersRoles";
-			_spadsite.EnforceConstraints			= false;
-			_spadsite.Locale						= Thread.CurrentThread.CurrentUICulture;
-			_spadsite.EndInit();
+			_spusersroles.BeginInit();
+			_spusersroles.DataSetName				= "SPUsersRoles";
+			_spusersroles.EnforceConstraints		= false;
+			_spusersroles.Locale					= Thread.CurrentThread.CurrentUICulture;
+			_spusersroles.EndInit();
 
 			SPUserCollection _spusercoll = _spsiteuser.GetSPUsersFromSite();
 	
 			if (_spusercoll!=null) {
 				try {
-					_spadsite.User.BeginLoadData();
+					_spusersroles.User.BeginLoadData();
 
 					foreach(SPUser _spuser in _spusercoll) {
 
-						_userrow							= _spadsite.User.NewUserRow();
+						_userrow							= _spusersroles.User.NewUserRow();
 						_userrow.UserID						= string.Format(@"{0}{1}{2}{3}",
 																HttpUtility.JavaScriptStringEncode(_spsiteuser.WebSiteUrl),
 																sLayoutLocale,
@@ -1251,35 +1251,35 @@ namespace SitePermissions {
 						
 						if(_userroles != null) {
 							
-							_spadsite.Roles.BeginLoadData();
-							_roles						= _spadsite.Roles.NewRolesRow();
+							_spusersroles.Roles.BeginLoadData();
+							_roles						= _spusersroles.Roles.NewRolesRow();
 							_roles.SetParentRow(_userrow);
 
 							string _roleString = string.Empty;
 
 							foreach(SPRole _sprole in _userroles) {
-								_role					= _spadsite.Role.NewRoleRow();
+								_role					= _spusersroles.Role.NewRoleRow();
 								_role.SetParentRow(_roles);
 								_role.Name				= _sprole.Name;
 								_roleString				+= string.Format(@"{0},",_sprole.Name);
 								_role.Description		= _sprole.Description;
-								_spadsite.Role.AddRoleRow(_role);
+								_spusersroles.Role.AddRoleRow(_role);
 							}
 							
 							_userrow.UserRoles = _roleString.TrimEnd(',');
-							_spadsite.Roles.AddRolesRow(_roles);
-							_spadsite.Roles.EndLoadData();
+							_spusersroles.Roles.AddRolesRow(_roles);
+							_spusersroles.Roles.EndLoadData();
 						}
-						_spadsite.User.AddUserRow(_userrow);
+						_spusersroles.User.AddUserRow(_userrow);
 					}
-					_spadsite.User.EndLoadData();
+					_spusersroles.User.EndLoadData();
 
 				} catch(Microsoft.SharePoint.SPException sps) {
 					throw sps;
 				}
 			}
 
-			return _spadsite;
+			return _spusersroles;
 		}
 		
 		
