@@ -155,7 +155,7 @@ namespace SitePermissions.DirectoryListings
             {
               if (entry.Properties["nETBIOSName"].Value != null)
               {
-                m_netbiosdomain = String.Format("{0}",entry.Properties["nETBIOSName"].Value.ToString());
+                m_netbiosdomain = entry.Properties["nETBIOSName"].Value.ToString();
                 
                 break;
               }

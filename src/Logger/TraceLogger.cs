@@ -14,7 +14,7 @@ namespace SitePermissions.Logger
       protected FileStream _fs = null;
       
 	    private string m_logpath = HttpContext.Current.Server.MapPath(".");
-	    private string m_logfile = Convert.ToString(DateTime.Now.ToShortDateString()).Replace(@"/", "-").Replace(@"\", "-") + ".log";
+	    private string m_logfile = DateTime.Now.ToShortDateString().Replace(@"/", "-").Replace(@"\", "-") + ".log";
 	    private bool m_appendfile = true;
 	    private bool m_logging = true;
 	    
